@@ -190,9 +190,9 @@ public sealed class AudioConverterService
         }
         else
         {
-            // Without normalization the chosen mono file is copied byte for byte, keeping its own
-            // format and extension mapping.
-            File.Copy(sourcePath, outputPath);
+            // Without normalization the chosen mono file is copied: a WAV byte for byte, an AIFF
+            // sample for sample into the WAV its output name promises.
+            CopyAsWav(sourcePath, outputPath);
         }
 
         progress?.Report(1.0);
@@ -231,11 +231,11 @@ public sealed class AudioConverterService
         else
         {
             // Just copy both files
-            File.Copy(leftPath, leftOutput);
-            // File.Copy gives no progress of its own, so the halfway mark is reported between the
+            CopyAsWav(leftPath, leftOutput);
+            // Copying gives no progress of its own, so the halfway mark is reported between the
             // two copies.
             progress?.Report(0.5);
-            File.Copy(rightPath, rightOutput);
+            CopyAsWav(rightPath, rightOutput);
         }
 
         progress?.Report(1.0);
@@ -649,6 +649,22 @@ public sealed class AudioConverterService
         var targetLinear = MathF.Pow(10f, targetdBFS / 20f);
         var gainScalar = targetLinear / peak;
         return gainScalar;
+    }
+
+    /// <summary>
+    /// Outputs are always WAV, so an AIFF source is rewritten as WAV with the same samples.
+    /// </summary>
+    private static void CopyAsWav(string sourcePath, string outputPath)
+    {
+        var ext = Path.GetExtension(sourcePath).ToLowerInvariant();
+        if (ext is not (".aiff" or ".aif"))
+        {
+            File.Copy(sourcePath, outputPath);
+            return;
+        }
+
+        using var reader = OpenReader(sourcePath);
+        WaveFileWriter.CreateWaveFile(outputPath, reader);
     }
 
     /// <summary>
