@@ -124,6 +124,11 @@ namespace MonoMate.Views
             DropOverlay.Visibility = Visibility.Collapsed;
         }
 
+        private void License_Click(object sender, RoutedEventArgs e)
+        {
+            new LicenseDialog(_licenseViewModel) { Owner = this }.ShowDialog();
+        }
+
         private void Settings_Changed(object sender, RoutedEventArgs e)
         {
             _viewModel.SaveSettings();

@@ -14,8 +14,8 @@ namespace MonoMate.Views.Dialogs
             InitializeComponent();
 
             // The dialog closes itself with true as soon as the shared view model reports a valid
-            // licence.
-            viewModel.PropertyChanged += (_, e) =>
+            // licence. The handler is removed on close, since a closed dialog cannot take a result.
+            System.ComponentModel.PropertyChangedEventHandler onLicensed = (_, e) =>
             {
                 if (e.PropertyName == nameof(LicenseViewModel.IsLicensed) && viewModel.IsLicensed)
                 {
@@ -23,6 +23,8 @@ namespace MonoMate.Views.Dialogs
                     Close();
                 }
             };
+            viewModel.PropertyChanged += onLicensed;
+            Closed += (_, _) => viewModel.PropertyChanged -= onLicensed;
 
             LicenseKeyTextBox.Focus();
         }
