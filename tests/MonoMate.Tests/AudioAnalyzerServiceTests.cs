@@ -40,14 +40,15 @@ public class AudioAnalyzerServiceTests
     }
 
     [Fact]
-    public async Task AnalyzeSplitStereoPairsAsync_ReadsThePairAsOneStereoSource()
+    public async Task AnalyzeSplitStereoPairsAsync_ReadsAScannedPairAsOneStereoSource()
     {
         using var audio = new TestAudio();
-        var sine = TestAudio.Sine(0.5);
-        var left = audio.Wav("Kick.L.wav", TestAudio.Sine(0.2));
-        var right = audio.Wav("Kick.R.wav", sine);
+        audio.Wav("Kick.L.wav", TestAudio.Sine(0.2));
+        audio.Wav("Kick.R.wav", TestAudio.Sine(0.5));
+        var (_, pairs) = FileScannerService.PairSplitStereoFiles(
+            await new FileScannerService().ScanDirectoryAsync(audio.Folder));
 
-        var result = Assert.Single(await new AudioAnalyzerService().AnalyzeSplitStereoPairsAsync(new[] { (left, right) }));
+        var result = Assert.Single(await new AudioAnalyzerService().AnalyzeSplitStereoPairsAsync(pairs));
 
         Assert.Equal("Kick.wav", result.FileInfo.Filename);
         Assert.True(result.IsSplitStereoPair);
