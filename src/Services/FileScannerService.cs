@@ -41,10 +41,7 @@ public sealed class FileScannerService
     public static (List<string> Unpaired, List<(string leftPath, string rightPath)> Pairs) PairSplitStereoFiles(
         IReadOnlyList<string> files)
     {
-        var byPath = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var file in files)
-            byPath.TryAdd(file, file);
-
+        var byPath = new HashSet<string>(files, StringComparer.OrdinalIgnoreCase);
         var paired = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var pairs = new List<(string leftPath, string rightPath)>();
         foreach (var left in files)
