@@ -6,8 +6,10 @@ namespace MonoMate.Tests;
 
 /// <summary>
 /// Points local application data (XDG_DATA_HOME on Linux) at a temporary folder before any settings
-/// or licence file is touched; no other test class reads them.
+/// or licence file is touched. ScanViewModelTests reads them too, so both share one collection and
+/// never change XDG_DATA_HOME at the same time.
 /// </summary>
+[Collection("Local application data")]
 public sealed class SettingsAndLicenseTests : IDisposable
 {
     private readonly TestAudio _folder = new();
