@@ -367,6 +367,9 @@ public sealed class AudioConverterService
         var monoFormat = new WaveFormat(sampleRate, bitsPerSample, 1);
 
         using var reader = new WaveFileReader(sourcePath);
+        // Float sample bytes are copied as they are, so they keep a float header.
+        if (reader.WaveFormat.Encoding == WaveFormatEncoding.IeeeFloat)
+            monoFormat = WaveFormat.CreateIeeeFloatWaveFormat(sampleRate, 1);
         using var writer = new WaveFileWriter(outputPath, monoFormat);
 
         // The buffer is sized to at most one chunk, or the whole file when it is shorter.
@@ -388,6 +391,10 @@ public sealed class AudioConverterService
             // A short final read that ends mid-frame drops the partial frame.
             int framesRead = bytesRead / bytesPerStereoFrame;
 
+            // Stops early if the file ends before the header's data length.
+            if (framesRead == 0)
+                break;
+
             for (int i = 0; i < framesRead; i++)
             {
                 Buffer.BlockCopy(readBuffer, i * bytesPerStereoFrame + channelOffset,
@@ -397,7 +404,6 @@ public sealed class AudioConverterService
             writer.Write(writeBuffer, 0, framesRead * bytesPerSample);
 
             framesProcessed += framesRead;
-            // If a read returns zero the frame count stops growing and this loop does not advance.
             progress?.Report((double)framesProcessed / totalFrames);
         }
     }

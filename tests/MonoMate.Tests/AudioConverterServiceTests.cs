@@ -1,5 +1,6 @@
 using MonoMate.Models;
 using MonoMate.Services;
+using NAudio.Wave;
 
 namespace MonoMate.Tests;
 
@@ -21,6 +22,32 @@ public class AudioConverterServiceTests
 
         Assert.Equal(audio.Path("a_mono.wav"), output);
         Assert.Equal(Right, TestAudio.ReadMonoWav(output));
+
+        // A 32-bit float source keeps its float header over the copied sample bytes.
+        var floatSource = audio.Path("f.wav");
+        float[] floatLeft = { 0.5f, -0.25f, 0.125f }, floatRight = { -0.75f, 0.375f, 1f };
+        using (var writer = new WaveFileWriter(floatSource, WaveFormat.CreateIeeeFloatWaveFormat(44100, 2)))
+            writer.WriteSamples(floatLeft.Zip(floatRight).SelectMany(p => new[] { p.First, p.Second }).ToArray(), 0, 6);
+
+        await _converter.ConvertToMonoWithChannelAsync(floatSource, audio.Path("f_mono.wav"), ChannelSelection.Right);
+
+        using (var reader = new WaveFileReader(audio.Path("f_mono.wav")))
+        {
+            var samples = new float[4];
+            Assert.Equal(WaveFormatEncoding.IeeeFloat, reader.WaveFormat.Encoding);
+            Assert.Equal(3, reader.ToSampleProvider().Read(samples, 0, 4));
+            Assert.Equal(floatRight, samples[..3]);
+        }
+
+        // A file cut short of its data chunk's stated length gives the frames it still holds.
+        var truncated = audio.Wav("t.wav", Left, Right);
+        using (var file = File.OpenWrite(truncated))
+            file.SetLength(file.Length - 1000);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+
+        await _converter.ConvertToMonoWithChannelAsync(truncated, audio.Path("t_mono.wav"), ChannelSelection.Right, ct: timeout.Token);
+
+        Assert.Equal(Right[..(TestAudio.Frames - 250)], TestAudio.ReadMonoWav(audio.Path("t_mono.wav")));
     }
 
     [Fact]
@@ -93,7 +120,7 @@ public class AudioConverterServiceTests
     }
 
     [Fact]
-    public async Task SplitSplitStereoPairAsync_NormalizesEachFileOfThePair()
+    public async Task SplitSplitStereoPairAsync_NormalizesOrCopiesEachFileOfThePairAsWav()
     {
         using var audio = new TestAudio();
         var result = await new AudioAnalyzerService().AnalyzeSplitStereoPairAsync(
@@ -106,6 +133,16 @@ public class AudioConverterServiceTests
         Assert.Equal(audio.Path("Pad_mono_R.wav"), rightPath);
         Assert.Equal(32767, TestAudio.ReadMonoWav(leftPath).Max());
         Assert.Equal(32767, TestAudio.ReadMonoWav(rightPath).Max());
+
+        // Without normalization an AIFF pair is copied sample for sample into the WAV files its
+        // output names promise.
+        var aiffPair = await new AudioAnalyzerService().AnalyzeSplitStereoPairAsync(
+            audio.Aiff("Bass.L.aif", Left), audio.Aiff("Bass.R.aif", TestAudio.Negate(Left)));
+
+        var (aiffLeft, aiffRight) = await _converter.SplitSplitStereoPairAsync(aiffPair, _settings);
+
+        Assert.Equal(Left, TestAudio.ReadMonoWav(aiffLeft));
+        Assert.Equal(TestAudio.Negate(Left), TestAudio.ReadMonoWav(aiffRight));
     }
 
     [Fact]
