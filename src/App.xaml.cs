@@ -24,6 +24,7 @@ namespace MonoMate
         private void App_DispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
         {
             // Write crash details to a log file in local app data
+            Directory.CreateDirectory(AppSettings.DataFolder);
             File.WriteAllText(
                 System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MonoMate", "crash.log"),
                 $"[{DateTime.Now}] Dispatcher: {e.Exception}");
@@ -37,6 +38,7 @@ namespace MonoMate
         /// </summary>
         private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
+            Directory.CreateDirectory(AppSettings.DataFolder);
             File.WriteAllText(
                 System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MonoMate", "crash.log"),
                 $"[{DateTime.Now}] Domain: {e.ExceptionObject}");
