@@ -87,18 +87,27 @@ public sealed class AudioConverterService
         }
 
         // Choose conversion path
-        if (!gainScalar.HasValue && ext == ".wav")
+        try
         {
-            // Bit-perfect path for WAV without normalization
-            await Task.Run(() =>
-                ConvertBitPerfect(sourcePath, outputPath, channel, bitsPerSample, sampleRate, totalFrames, progress, ct), ct);
+            if (!gainScalar.HasValue && ext == ".wav")
+            {
+                // Bit-perfect path for WAV without normalization
+                await Task.Run(() =>
+                    ConvertBitPerfect(sourcePath, outputPath, channel, bitsPerSample, sampleRate, totalFrames, progress, ct), ct);
+            }
+            else
+            {
+                // Float path for AIFF or normalization
+                await Task.Run(() =>
+                    ConvertWithFloat(sourcePath, outputPath, channel, bitsPerSample, sampleRate, totalFrames,
+                        gainScalar, normalizationTargetdBFS.HasValue, progress, ct), ct);
+            }
         }
-        else
+        catch
         {
-            // Float path for AIFF or normalization
-            await Task.Run(() =>
-                ConvertWithFloat(sourcePath, outputPath, channel, bitsPerSample, sampleRate, totalFrames,
-                    gainScalar, normalizationTargetdBFS.HasValue, progress, ct), ct);
+            // A cancelled or failed conversion leaves no partial output to block a retry.
+            File.Delete(outputPath);
+            throw;
         }
 
         // Reported even if the inner path already reached 1.0, so callers always see completion.
@@ -610,37 +619,46 @@ public sealed class AudioConverterService
         var gainScalar = ComputeGain(peak, targetdBFS);
         var monoFormat = new WaveFormat(sampleRate, bitsPerSample, 1);
 
-        using (var reader = OpenReader(sourcePath))
+        try
         {
-            var sampleProvider = reader.ToSampleProvider();
-            using var writer = new WaveFileWriter(outputPath, monoFormat);
-
-            int bytesPerSample = bitsPerSample / 8;
-            if (bytesPerSample == 0) bytesPerSample = 3;
-
-            var buffer = new float[ChunkSize];
-            var outputBuffer = new byte[ChunkSize * bytesPerSample];
-            long framesProcessed = 0;
-
-            while (framesProcessed < totalFrames)
+            using (var reader = OpenReader(sourcePath))
             {
-                ct.ThrowIfCancellationRequested();
+                var sampleProvider = reader.ToSampleProvider();
+                using var writer = new WaveFileWriter(outputPath, monoFormat);
 
-                int toRead = (int)Math.Min(ChunkSize, totalFrames - framesProcessed);
-                int read = sampleProvider.Read(buffer, 0, toRead);
-                if (read == 0) break;
+                int bytesPerSample = bitsPerSample / 8;
+                if (bytesPerSample == 0) bytesPerSample = 3;
 
-                if (gainScalar != null)
+                var buffer = new float[ChunkSize];
+                var outputBuffer = new byte[ChunkSize * bytesPerSample];
+                long framesProcessed = 0;
+
+                while (framesProcessed < totalFrames)
                 {
-                    float gain = gainScalar.Value;
-                    for (int i = 0; i < read; i++)
-                        buffer[i] *= gain;
-                }
+                    ct.ThrowIfCancellationRequested();
 
-                WriteSamples(writer, buffer, read, bitsPerSample, outputBuffer);
-                framesProcessed += read;
-                progress?.Report(0.5 + (double)framesProcessed / totalFrames * 0.5);
+                    int toRead = (int)Math.Min(ChunkSize, totalFrames - framesProcessed);
+                    int read = sampleProvider.Read(buffer, 0, toRead);
+                    if (read == 0) break;
+
+                    if (gainScalar != null)
+                    {
+                        float gain = gainScalar.Value;
+                        for (int i = 0; i < read; i++)
+                            buffer[i] *= gain;
+                    }
+
+                    WriteSamples(writer, buffer, read, bitsPerSample, outputBuffer);
+                    framesProcessed += read;
+                    progress?.Report(0.5 + (double)framesProcessed / totalFrames * 0.5);
+                }
             }
+        }
+        catch
+        {
+            // A cancelled or failed write leaves no partial output to block a retry.
+            File.Delete(outputPath);
+            throw;
         }
     }
 

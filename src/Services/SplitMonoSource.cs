@@ -31,15 +31,25 @@ public sealed class SplitMonoSource : IAudioSource, IDisposable
             ? new AiffFileReader(leftPath)
             : new WaveFileReader(leftPath);
 
-        _rightReader = rightExt is ".aiff" or ".aif"
-            ? new AiffFileReader(rightPath)
-            : new WaveFileReader(rightPath);
+        try
+        {
+            _rightReader = rightExt is ".aiff" or ".aif"
+                ? new AiffFileReader(rightPath)
+                : new WaveFileReader(rightPath);
 
-        BitsPerSample = _leftReader.WaveFormat.BitsPerSample;
-        // Frame count comes from the left file only; the right file may be longer or shorter.
-        TotalFrames = _leftReader.Length / (_leftReader.WaveFormat.BitsPerSample / 8 * _leftReader.WaveFormat.Channels);
-        _leftProvider = _leftReader.ToSampleProvider();
-        _rightProvider = _rightReader.ToSampleProvider();
+            BitsPerSample = _leftReader.WaveFormat.BitsPerSample;
+            // Frame count comes from the left file only; the right file may be longer or shorter.
+            TotalFrames = _leftReader.Length / (_leftReader.WaveFormat.BitsPerSample / 8 * _leftReader.WaveFormat.Channels);
+            _leftProvider = _leftReader.ToSampleProvider();
+            _rightProvider = _rightReader.ToSampleProvider();
+        }
+        catch
+        {
+            // The left file is already open, and nothing else will close it.
+            _leftReader.Dispose();
+            _rightReader?.Dispose();
+            throw;
+        }
     }
 
     /// <summary>

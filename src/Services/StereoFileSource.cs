@@ -28,7 +28,10 @@ public sealed class StereoFileSource : IAudioSource, IDisposable
         // Rejects mono or multichannel files so ReadFrames can assume two interleaved samples per
         // frame.
         if (_reader.WaveFormat.Channels != 2)
+        {
+            _reader.Dispose();
             throw new InvalidOperationException("File is not stereo");
+        }
 
         BitsPerSample = _reader.WaveFormat.BitsPerSample;
         // Computed from bit depth rather than BlockAlign; 16-bit with 400 bytes gives 100 frames.
