@@ -133,21 +133,21 @@ public sealed class AudioConverterService
             throw new IOException($"Output file already exists: {Path.GetFileName(rightOutputPath)}");
 
         // Split mode: write both L and R outputs
-        var progressScale = progress != null
+        var leftProgress = progress != null
             ? new Progress<double>(p => progress.Report(p * 0.5))
             : null;
 
         // Each half reads the whole source again; left maps progress 0 to 0.5 and right maps 0.5
         // to 1.
         await ConvertToMonoWithChannelAsync(sourcePath, leftOutputPath, ChannelSelection.Left,
-            normalizationTargetdBFS, progressScale, ct);
+            normalizationTargetdBFS, leftProgress, ct);
 
-        var progressScale2 = progress != null
+        var rightProgress = progress != null
             ? new Progress<double>(p => progress.Report(0.5 + p * 0.5))
             : null;
 
         await ConvertToMonoWithChannelAsync(sourcePath, rightOutputPath, ChannelSelection.Right,
-            normalizationTargetdBFS, progressScale2, ct);
+            normalizationTargetdBFS, rightProgress, ct);
 
         return (leftOutputPath, rightOutputPath);
     }
@@ -478,9 +478,8 @@ public sealed class AudioConverterService
             // 1.0.
             double scanWeight = hasNormalization ? 0.5 : 0.0;
             double writeWeight = hasNormalization ? 0.5 : 1.0;
-            var scanProgress = scanWeight;
             var writeProgress = (double)framesProcessed / totalFrames * writeWeight;
-            progress?.Report(scanProgress + writeProgress);
+            progress?.Report(scanWeight + writeProgress);
         }
     }
 
@@ -516,11 +515,10 @@ public sealed class AudioConverterService
                 // Unreachable: default shares the 24-bit block above, so this case label is
                 // matched first only by 32.
                 case 32:
-                    var f32 = sample;
                     // The product is computed in double because float cannot represent 2147483647
                     // exactly.
                     var i32 = (int)Math.Clamp(
-                        Math.Round((double)f32 * 2147483647.0),
+                        Math.Round(sample * 2147483647.0),
                         int.MinValue, int.MaxValue);
 
                     buffer[pos++] = (byte)(i32 & 0xFF);
@@ -671,8 +669,7 @@ public sealed class AudioConverterService
 
         // dBFS to linear: -1 dBFS gives 10^(-0.05) ≈ 0.891; with a peak of 0.5 the gain is ≈ 1.78.
         var targetLinear = MathF.Pow(10f, targetdBFS / 20f);
-        var gainScalar = targetLinear / peak;
-        return gainScalar;
+        return targetLinear / peak;
     }
 
     /// <summary>

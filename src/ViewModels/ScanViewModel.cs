@@ -584,7 +584,7 @@ public partial class ScanViewModel : ObservableObject
         {
             // A zero totalCount cannot happen here, because a progress reporter is only created
             // for a file in a non-empty batch.
-            var overallProgress = (double)(completedCount + p) / totalCount;
+            var overallProgress = (completedCount + p) / totalCount;
             ThrottledConversionProgress(overallProgress, result.FileInfo.Filename, completedCount + 1, totalCount);
         });
     }
