@@ -26,7 +26,7 @@ namespace MonoMate
             // Write crash details to a log file in local app data
             Directory.CreateDirectory(AppSettings.DataFolder);
             File.WriteAllText(
-                System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MonoMate", "crash.log"),
+                Path.Combine(AppSettings.DataFolder, "crash.log"),
                 $"[{DateTime.Now}] Dispatcher: {e.Exception}");
             // Marking the exception handled keeps the process running after the log is written, so
             // the app continues in whatever state the failing handler left.
@@ -40,7 +40,7 @@ namespace MonoMate
         {
             Directory.CreateDirectory(AppSettings.DataFolder);
             File.WriteAllText(
-                System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MonoMate", "crash.log"),
+                Path.Combine(AppSettings.DataFolder, "crash.log"),
                 $"[{DateTime.Now}] Domain: {e.ExceptionObject}");
         }
     }

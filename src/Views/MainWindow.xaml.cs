@@ -41,7 +41,7 @@ namespace MonoMate.Views
                     // The flag is cleared first so the next true value raises a fresh change;
                     // without this the dialog could not reopen.
                     _viewModel.ShowLicenseRequired = false;
-                    var dlg = new MonoMate.Views.Dialogs.LicenseDialog(_licenseViewModel) { Owner = this };
+                    var dlg = new LicenseDialog(_licenseViewModel) { Owner = this };
                     // Conversion is retried only when the dialog closed with true, which happens
                     // once the key validates; trial mode returns false.
                     if (dlg.ShowDialog() == true)
@@ -50,7 +50,7 @@ namespace MonoMate.Views
                 else if (e.PropertyName == nameof(ScanViewModel.ShowPhaseFixOptions) && _viewModel.ShowPhaseFixOptions)
                 {
                     _viewModel.ShowPhaseFixOptions = false;
-                    var dlg = new MonoMate.Views.Dialogs.PhaseFixDialog { Owner = this };
+                    var dlg = new PhaseFixDialog { Owner = this };
                     if (dlg.ShowDialog() == true)
                     {
                         // The option must be stored before the command runs, since the command
@@ -96,7 +96,7 @@ namespace MonoMate.Views
             }
         }
 
-        private async System.Threading.Tasks.Task HandleDropAsync(string[] paths)
+        private async Task HandleDropAsync(string[] paths)
         {
             try { await _viewModel.HandleDroppedPathsAsync(paths); }
             catch (Exception ex) { _viewModel.ErrorMessage = ex.Message; }
